@@ -142,7 +142,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         }
 
         // State
-        private const string ApiUrl = "http://203.0.113.10/events";
+        private readonly string ApiBase = Environment.GetEnvironmentVariable("IONNEWSFEED_API") ?? "http://203.0.113.10";
         private System.Net.Http.HttpClient httpClient;
         private List<NewsEvent> newsEvents = new List<NewsEvent>();
         private Dictionary<string, NewsEventMarker> markers = new Dictionary<string, NewsEventMarker>();
@@ -270,7 +270,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                         {
                             using (var client = new System.Net.WebClient())
                             {
-                                client.DownloadFile("http://203.0.113.10/static/news_header.jpg", imagePath);
+                                client.DownloadFile(ApiBase + "/static/news_header.jpg", imagePath);
                             }
                         }
                         catch (Exception downloadEx)
@@ -364,7 +364,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             try
             {
-                var url = string.Format("{0}?days_back={1}", ApiUrl, DaysBack);
+                var url = string.Format("{0}/events?days_back={1}", ApiBase, DaysBack);
                 var response = await httpClient.GetAsync(url);
 
                 if (response.IsSuccessStatusCode)
