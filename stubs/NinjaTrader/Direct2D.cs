@@ -16,11 +16,12 @@ namespace SharpDX.Direct2D1
         public float RadiusY;
     }
 
-    public abstract class Brush : DisposeBase
+    // What is made on a render target: counted there until disposed.
+    public abstract class Resource : DisposeBase
     {
         private readonly RenderTarget renderTarget;
 
-        protected Brush(RenderTarget renderTarget)
+        protected Resource(RenderTarget renderTarget)
         {
             this.renderTarget = renderTarget;
             renderTarget.Live.Add(this);
@@ -29,6 +30,13 @@ namespace SharpDX.Direct2D1
         protected override void Dispose(bool disposing)
         {
             renderTarget.Live.Remove(this);
+        }
+    }
+
+    public abstract class Brush : Resource
+    {
+        protected Brush(RenderTarget renderTarget) : base(renderTarget)
+        {
         }
     }
 
@@ -42,15 +50,11 @@ namespace SharpDX.Direct2D1
         public Color Color { get; }
     }
 
-    public class Bitmap : DisposeBase
+    public class Bitmap : Resource
     {
-        private readonly RenderTarget renderTarget;
-
-        private Bitmap(RenderTarget renderTarget, Size2 size)
+        private Bitmap(RenderTarget renderTarget, Size2 size) : base(renderTarget)
         {
-            this.renderTarget = renderTarget;
             Size = size;
-            renderTarget.Live.Add(this);
         }
 
         public Size2 Size { get; }
@@ -59,16 +63,11 @@ namespace SharpDX.Direct2D1
         {
             return new Bitmap(renderTarget, converter.Size);
         }
-
-        protected override void Dispose(bool disposing)
-        {
-            renderTarget.Live.Remove(this);
-        }
     }
 
     public class RenderTarget
     {
-        internal readonly HashSet<DisposeBase> Live = new HashSet<DisposeBase>();
+        internal readonly HashSet<Resource> Live = new HashSet<Resource>();
 
         public List<DrawnItem> Drawn { get; } = new List<DrawnItem>();
 

@@ -58,8 +58,9 @@ namespace SharpDX.WIC
         public BitmapDecoder(ImagingFactory factory, string filename, DecodeOptions options)
         {
             var data = File.ReadAllBytes(filename);
+            var isJpeg = data.Length > 1 && data[0] == 0xFF && data[1] == 0xD8;
             var pos = 2;
-            while (data.Length > 1 && data[0] == 0xFF && data[1] == 0xD8 && pos + 8 < data.Length && data[pos] == 0xFF)
+            while (isJpeg && pos + 8 < data.Length && data[pos] == 0xFF)
             {
                 var marker = data[pos + 1];
                 if (marker >= 0xC0 && marker <= 0xCF && marker != 0xC4 && marker != 0xC8 && marker != 0xCC)
