@@ -129,6 +129,14 @@ namespace IonNewsFeedTests
                 Assert.Equal(new[] { "DAILY MARKET PREP", "Dec 10, 2026 10:01 AM", "Levels", "\u2022", "Support 100", "\u2022", "Resistance 110",
                     "Watch", "CPI at 8:30", "Powered by: ", "Galvonia" }, texts.Skip(texts.IndexOf("DAILY MARKET PREP")));
             }
+
+            var bare = "{\"id\": \"b\", \"timestamp\": \"" + Day + "10:02:00\", \"headline\": \"Bare\", \"event_type\": \"breaking\"}";
+            using (var chart = new NewsChart(Events(bare)))
+            {
+                Assert.True(chart.Click(Bubbles(chart.Refreshed()).Single()));
+                var texts = Texts(chart.Host.Render());
+                Assert.Equal(new[] { "Sentiment: ", "Unknown", "Impact: ", "Unknown" }, texts.Skip(texts.IndexOf("Sentiment: ")).Take(4));
+            }
         }
 
         [Fact]

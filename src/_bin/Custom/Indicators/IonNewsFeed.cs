@@ -1376,7 +1376,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             var footerY = popupY + popupHeight - padding - 45;
 
             var sentimentText = "Sentiment: ";
-            var sentimentValue = marker.Event.Sentiment ?? "Unknown";
+            var sentimentValue = string.IsNullOrEmpty(marker.Event.Sentiment) ? "Unknown" : marker.Event.Sentiment;
             sentimentValue = char.ToUpper(sentimentValue[0]) + sentimentValue.Substring(1).ToLower();
             var sentimentRect = new RectangleF(
                 popupX + padding,
@@ -1409,7 +1409,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 RenderTarget.DrawText(sentimentValue, textFormatSmall, sentimentValueRect, sentimentBrushDx);
 
             var impactText = "Impact: ";
-            var impactValue = marker.Event.Impact ?? "Unknown";
+            var impactValue = string.IsNullOrEmpty(marker.Event.Impact) ? "Unknown" : marker.Event.Impact;
             impactValue = char.ToUpper(impactValue[0]) + impactValue.Substring(1).ToLower();
             var impactRect = new RectangleF(
                 popupX + padding,
