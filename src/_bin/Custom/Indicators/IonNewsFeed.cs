@@ -995,10 +995,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 
                 var displayText = timeStr + ": " + headline;
 
-                using (var textBrushDx2 = new SolidColorBrush(RenderTarget, new Color(220, 220, 220, 255)))
+                using (var rowTextBrushDx = new SolidColorBrush(RenderTarget, new Color(220, 220, 220, 255)))
                 {
                     var textRect = new RectangleF(panelX + 12, currentY, panelWidth - 75, rowHeight);
-                    RenderTarget.DrawText(displayText, textFormatPanel, textRect, textBrushDx2);
+                    RenderTarget.DrawText(displayText, textFormatPanel, textRect, rowTextBrushDx);
                 }
 
                 var sentimentLower = evt.Sentiment?.ToLower() ?? "flat";
@@ -1462,14 +1462,14 @@ namespace NinjaTrader.NinjaScript.Indicators
             using (var brandingBrushDx = new SolidColorBrush(RenderTarget, new Color(100, 180, 255, 255)))
                 RenderTarget.DrawText(brandingText, textFormatBold, brandingTextRect, brandingBrushDx);
 
-            var btfText = "(click here to learn more)";
-            var btfRect = new RectangleF(
+            var learnMoreText = "(click here to learn more)";
+            var learnMoreRect = new RectangleF(
                 brandingX,
                 brandingY + 16,
                 180,
                 16);
-            using (var btfBrushDx = new SolidColorBrush(RenderTarget, new Color(150, 150, 150, 200)))
-                RenderTarget.DrawText(btfText, textFormatSmall, btfRect, btfBrushDx);
+            using (var learnMoreBrushDx = new SolidColorBrush(RenderTarget, new Color(150, 150, 150, 200)))
+                RenderTarget.DrawText(learnMoreText, textFormatSmall, learnMoreRect, learnMoreBrushDx);
 
             marker.BrandingBounds = new RectangleF(brandingX, brandingY, 180, 34);
         }
