@@ -1391,7 +1391,6 @@ namespace NinjaTrader.NinjaScript.Indicators
                 150,
                 20);
 
-            sentimentLower = marker.Event.Sentiment?.ToLower();
             Color sentimentValueColor;
             switch (sentimentLower)
             {
