@@ -66,10 +66,12 @@ namespace NinjaTrader.Gui.Chart
             return new List<DrawnItem>(RenderTarget.Drawn);
         }
 
-        // A left click at a point of the chart panel; true when the indicator handled it.
+        // A left click at a point of the chart panel as last drawn; true when the indicator handled it.
         public bool Click(double x, double y)
         {
             RunPending();
+            if (refreshRequested)
+                Render();
             return indicator.ChartPanel.RaiseMouseLeftButtonDown(new MouseButtonEventArgs(new Point(x, y)));
         }
 
